@@ -316,6 +316,12 @@ namespace ZenraNex
         private static int Snap(int v) { return (int)(Math.Round(v / 10.0) * 10); }
 
         /// <summary>
+        /// Control.LogicalToDeviceUnits came with .NET 4.7 and Mono lacks it; this one scales by
+        /// the screen's DPI, so the box works on both.
+        /// </summary>
+        private new int LogicalToDeviceUnits(int v) { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { return (int)(v * g.DpiX / 96); } }
+
+        /// <summary>
         /// Restarting the timer folds a burst of file events into one Fill, 400 ms after the last
         /// event.
         /// </summary>

@@ -38,8 +38,8 @@ namespace ZenraNex {
             Directory.SetCreationTime(Path.Combine(desk, "仕事"), DateTime.Now.AddDays(-9));
             Directory.SetLastWriteTime(Path.Combine(desk, "仕事"), DateTime.Now.AddDays(-9));
             W(Path.Combine(desk, "desktop.ini"), 3);        // 見せない
-            W(Path.Combine(desk, "隠し.txt"), 3);
-            File.SetAttributes(Path.Combine(desk, "隠し.txt"), FileAttributes.Hidden);
+            W(Path.Combine(desk, ".隠し.txt"), 3);
+            File.SetAttributes(Path.Combine(desk, ".隠し.txt"), FileAttributes.Hidden);
 
             W(Path.Combine(away, "届いた.pdf"), 3);         // よそにある＝持ってくる
             W(Path.Combine(desk, "届いた.pdf"), 3);         // 同じ名前が手元にもある → (2)
