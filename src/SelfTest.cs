@@ -116,6 +116,28 @@ namespace ZenraNex {
             }
             Console.WriteLine("箱の画面2つ " + sw2.ElapsedMilliseconds + "ms");
 
+            app.ToDesk(new List<string> { Path.Combine(downloads, "a.zip") });
+            ok(File.Exists(Path.Combine(desk, "a.zip")) && app.Items(fb).Count == 1, "フォルダ箱から「デスクトップへ出す」");
+            // ない物は飛ばし、ダイアログも出さず（Quiet）、残りは動く
+            var moved = App.MoveTo(new List<string> { Path.Combine(away, "ない.txt"), Path.Combine(desk, "a.zip") }, downloads);
+            ok(moved.Count == 1 && File.Exists(Path.Combine(downloads, "a.zip")), "動かせない物は飛ばして残りを動かす");
+            // 仕分け箱を外すと中は「その他」へ。フォルダ箱を外してもフォルダとファイルは残る
+            var ab = app.Boxes.First(b => b.Kind == "アプリ");
+            app.Remove(ab);
+            app.Remove(fb);
+            ok(app.Off.Contains("アプリ") && !app.Boxes.Contains(ab) && app.Groups["その他"].Select(Path.GetFileName).Contains("Chrome.lnk")
+               && !app.Boxes.Contains(fb) && app.Items(fb).Count == 2 && new App(new[] { desk, pub }, saveFile, false).Boxes.Count == app.Boxes.Count,
+               "箱を外す（仕分け箱の物は「その他」へ・フォルダ箱はファイルを残す）");
+
+            // 起動が頼る決まり：読めない行は飛ばし大きさは 140×60 から・下まで来たら次の列・箱を画面に収める
+            var lp = new Dictionary<string, string>();
+            bool lf;
+            var lb = Logic.Load("fresh\t0\nxyz\t1\nbox\ta\ta\t\t1\t2\t10\t10\t0\nbox\tb\tb\t\tx\t2\t300\t200\t0\npin\tonly", lp, out lf);
+            var lay = Logic.Layout(new[] { "1", "2", "3" }, 0, 0, 1000, 500);
+            var cl = Logic.Clamp(5000, 5000, 300, 200, 0, 0, 1920, 1040);
+            ok(lb.Count == 1 && lb[0].W == 140 && lb[0].H == 60 && !lf && lp.Count == 0 && lay[2].X == 340 && lay[2].Y == 20 && cl[0] == 1620 && cl[1] == 1000,
+               "読み込み・並べ方・画面に収める決まり");
+
             Directory.Delete(root, true);
             Console.WriteLine((ng == 0 ? "ALL OK" : "NG " + ng) + " " + sw.ElapsedMilliseconds + "ms");
             // A nonzero exit code reports any failed check to the caller.
