@@ -166,7 +166,7 @@ namespace ZenraNex {
         void AddFolder() {
             using (var d = new FolderBrowserDialog()) {
                 if (d.ShowDialog() != DialogResult.OK) return;
-                var b = Place(new List<string> { Path.GetFileName(d.SelectedPath.TrimEnd(Path.DirectorySeparatorChar)) })[0];
+                var b = Place(new List<string> { Path.GetFileName(d.SelectedPath) })[0];
                 b.Kind = ""; b.Folder = d.SelectedPath;
                 Boxes.Add(b);
                 Open(b);
