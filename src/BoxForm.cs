@@ -24,6 +24,8 @@ namespace ZenraNex
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern IntPtr FindWindow(string c, string w);
         [DllImport("user32.dll")] static extern IntPtr SetWindowLongPtr(IntPtr h, int i, IntPtr v);
+        // A 32-bit user32 exports only SetWindowLong; SetWindowLongPtr exists in the 64-bit one.
+        [DllImport("user32.dll")] static extern int SetWindowLong(IntPtr h, int i, int v);
         [DllImport("user32.dll")]
         static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, uint f);
 
@@ -113,7 +115,7 @@ namespace ZenraNex
             IntPtr d = FindWindow("Progman", null);
             // -8 is GWLP_HWNDPARENT; making Progman the owner keeps the box with the desktop when
             // other windows are minimised. If Progman is not found, only the z-order step runs.
-            if (d != IntPtr.Zero) { SetWindowLongPtr(Handle, -8, d); }
+            if (d != IntPtr.Zero) { if (IntPtr.Size == 8) { SetWindowLongPtr(Handle, -8, d); } else { SetWindowLong(Handle, -8, d.ToInt32()); } }
             // (IntPtr)1 is HWND_BOTTOM; the flags keep size and position and do not activate.
             SetWindowPos(Handle, (IntPtr)1, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010);
         }

@@ -50,6 +50,7 @@ int ShowWindow(void *h, int cmd)
 }
 
 void *SetWindowLongPtr(void *h, int index, void *value) { (void)h; (void)index; return value; }
+int SetWindowLong(void *h, int index, int value) { (void)h; (void)index; return value; }
 int SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned flags)
 {
     (void)h; (void)after; (void)x; (void)y; (void)cx; (void)cy; (void)flags;
