@@ -471,8 +471,9 @@ namespace ZenraNex
         }
 
         /// <summary>
-        /// Only the watcher is disposed by hand here.
+        /// The watcher and the refresh timer are disposed by hand here, so a pending refresh does
+        /// not tick on a closed box.
         /// </summary>
-        protected override void Dispose(bool d) { if (d && watch != null) { watch.Dispose(); } base.Dispose(d); }
+        protected override void Dispose(bool d) { if (d) { later.Dispose(); } if (d && watch != null) { watch.Dispose(); } base.Dispose(d); }
     }
 }
