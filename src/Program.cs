@@ -50,8 +50,9 @@ namespace ZenraNex
             string personal = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             App app = new App(new[] { personal, shared }, state, true);
             // Crash, unhandled exception and logoff all call Icons(true) so the normal desktop
-            // icons come back even when the app does not close normally.
-            Application.ThreadException += (o, e) => { app.Icons(true); };
+            // icons come back even when the app does not close normally. An exception on the UI
+            // thread is shown, then the program ends with 1.
+            Application.ThreadException += (o, e) => { app.Icons(true); MessageBox.Show(e.Exception.Message, "ネコの箱"); Environment.Exit(1); };
             AppDomain.CurrentDomain.UnhandledException += (o, e) => { app.Icons(true); };
             SystemEvents.SessionEnding += (o, e) => { app.Icons(true); };
             app.Start();
