@@ -474,6 +474,6 @@ namespace ZenraNex
         /// The watcher and the refresh timer are disposed by hand here, so a pending refresh does
         /// not tick on a closed box.
         /// </summary>
-        protected override void Dispose(bool d) { if (d) { later.Dispose(); } if (d && watch != null) { watch.Dispose(); } base.Dispose(d); }
+        protected override void Dispose(bool d) { if (d) { later.Dispose(); if (watch != null) { watch.Dispose(); } } base.Dispose(d); }
     }
 }
