@@ -245,10 +245,7 @@ namespace ZenraNex
                 {
                     foreach (string k in Kinds().Where(delegate(string x) { return x != B.Kind; }))
                     {
-                        // The copy gives each menu entry its own kind instead of a shared loop
-                        // variable.
-                        string kk = k;
-                        move.DropDownItems.Add(k, null, delegate { foreach (string p in Sel()) { PinTo(p, kk); } });
+                        move.DropDownItems.Add(k, null, delegate { foreach (string p in Sel()) { PinTo(p, k); } });
                     }
                 }
             };
