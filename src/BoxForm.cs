@@ -243,7 +243,7 @@ namespace ZenraNex
                 move.DropDownItems.Clear();
                 if (Kinds != null)
                 {
-                    foreach (string k in Kinds().Where(delegate(string x) { return x != B.Kind; }))
+                    foreach (string k in Kinds().Where(x => x != B.Kind))
                     {
                         move.DropDownItems.Add(k, null, delegate { foreach (string p in Sel()) { PinTo(p, k); } });
                     }
@@ -332,7 +332,7 @@ namespace ZenraNex
 
         private List<string> Sel()
         {
-            return list.SelectedItems.Cast<ListViewItem>().Select(delegate(ListViewItem x) { return (string)x.Tag; }).ToList();
+            return list.SelectedItems.Cast<ListViewItem>().Select(x => (string)x.Tag).ToList();
         }
 
         public void Fill()
