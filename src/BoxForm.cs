@@ -214,7 +214,7 @@ namespace ZenraNex
             });
             m.Items.Add("畳む／広げる（帯をダブルクリックでも）", null, delegate { Roll(!B.Rolled); });
             // The "その他" box has no remove entry.
-            if (B.Kind != "その他")
+            if (B.Kind != Logic.Other)
             {
                 m.Items.Add(new ToolStripSeparator());
                 m.Items.Add(IsFolderBox
